@@ -92,7 +92,7 @@ namespace ModBlame
 						tex, new Rect(0, 0, tex.width, tex.height), new Vector2(0.5f, 0.5f)
 					);
 					icon.name = resourceName;
-					RiskOfOptions.ModSettingsManager.SetModIcon(icon, "___ExampleDev.ModBlame", "ModBlame");
+					RiskOfOptions.ModSettingsManager.SetModIcon(icon, ModBlame.PluginGUID, ModBlame.PluginName);
 				}
 			}
 

@@ -141,7 +141,6 @@ namespace ModBlame
 
                     hook = new ILHook(target_method, ScanForNoOrigInvoke, new ILHookConfig { ManualApply = true });
                     hook.Apply();
-                    return;
                 }
                 catch (Exception ex)
                 {
